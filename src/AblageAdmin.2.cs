@@ -118,12 +118,12 @@ public static partial class AblageAdmin
     // All versions are loaded, but only the 50 most recent activities for this file.
     var versions = await store.VersionsOfAsync(file.Id, ct);
     var history  = await store.ActivityAsync("file", file.Id, 50, ct);
-    var folders  = tree.Flat(includeTrashed: false)
+    var folders  = tree.Flat(withTrashed: false)
       .Select(x => Ui.Option(AblageText.I(x.Folder.Id), new string('\u00A0', x.Depth * 3) + x.Folder.Name)).ToList();
-    // When the file's folder is missing or trashed, it does not appear among the options. A "—"
+    // When the file's folder is missing, trashed or under a trashed one, it does not appear among the options. A "—"
     // option carrying its id is then put first, so the select still shows the current value and
     // saving keeps the folder.
-    if (!tree.Exists(file.FolderId) || tree.Get(file.FolderId)!.IsTrashed)
+    if (!tree.Exists(file.FolderId) || tree.IsGone(file.FolderId))
     {
       folders.Insert(0, Ui.Option(AblageText.I(file.FolderId), "—"));
     }
@@ -358,11 +358,11 @@ public static partial class AblageAdmin
       : q.Length > 0 ? await store.SearchAsync(q, all, 300, ct) : (IReadOnlyList<FileItem>)Array.Empty<FileItem>();
     var cloud = await store.TagsAsync(all, ct);
 
-    // The form posts to the search page itself, so the query ends up in its own URL.
+    // The form sends by GET to the search page itself, so the query ends up in its own URL.
     var form = Ui.Form(
       Ui.Input("q", ctx.T("ablage.admin.searchLabel"), q) with { Placeholder = ctx.T("ablage.pub.searchPlaceholder") },
       Ui.FormActions(Ui.Submit(ctx.T("ablage.pub.search"), icon: "ti-search")))
-      with { Action = Section + "/search" };
+      with { Action = Section + "/search", Method = "get" };
 
     var nodes = new List<UiNode> { Ui.Card(form) };
 

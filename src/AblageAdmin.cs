@@ -111,7 +111,7 @@ public static partial class AblageAdmin
     // Flat skips trashed folders and yields each folder with its depth. The depth sets a 24px
     // indent per level, so depth 2 gives 48px, and every level below the top also gets the corner
     // icon.
-    foreach (var (f, depth) in tree.Flat(includeTrashed: false))
+    foreach (var (f, depth) in tree.Flat(withTrashed: false))
     {
       // This runs one count query per listed folder.
       var files  = await store.CountFilesAsync(f.Id, ct);
@@ -327,7 +327,7 @@ public static partial class AblageAdmin
     var folderOptions = new List<UiOption> { Ui.Option("0", ctx.T("ablage.admin.topLevel")) };
     // Each level is indented by three non-breaking spaces, so plain whitespace trimming does not
     // remove the indent.
-    folderOptions.AddRange(tree.Flat(includeTrashed: false).Where(x => !excluded.Contains(x.Folder.Id))
+    folderOptions.AddRange(tree.Flat(withTrashed: false).Where(x => !excluded.Contains(x.Folder.Id))
       .Select(x => Ui.Option(AblageText.I(x.Folder.Id), new string('\u00A0', x.Depth * 3) + x.Folder.Name)));
 
     // Describes what an empty mode would inherit, which is the effective rule of the folder's

@@ -302,11 +302,11 @@ public static class AblagePublic
           error = mkError;
           break;
 
-        // Renames the folder and changes its description. parentId and sort stay unchanged because
-        // null is passed.
+        // Renames the folder and changes its description. parentId, rights and sort stay unchanged
+        // because null is passed.
         case "rename":
           var upError = await AblageActions.UpdateFolderAsync(ctx, store, who, folder,
-            name: ctx.Request.F("name"), description: ctx.Request.F("description"), parentId: null, sort: null, ct: ct);
+            name: ctx.Request.F("name"), description: ctx.Request.F("description"), parentId: null, rights: null, sort: null, ct: ct);
           if (upError == null) return PluginResult.Redirect(AblageUrls.Folder(ctx, id) + "?m=saved");
           error = upError;
           break;
@@ -409,7 +409,7 @@ public static class AblagePublic
       // Template text has its placeholders filled with the title, cut to 120 characters, and the
       // author's name. A template with no readable text counts as empty.
       text = AblageDocs.Fill(ctx, await AblageDocs.ReadTextAsync(ctx, store, template, 0, ct) ?? "",
-        title: AblageText.Line(title, 120), by: who.Name);
+        title: AblageText.Line(title, 120), author: who.Name);
     }
 
     // Creation itself, including title checks and naming, is left to AblageDocs.CreateAsync, which
@@ -787,7 +787,7 @@ public static class AblagePublic
     // time, the file URL, and whether this render follows a POST.
     sb.Append(AblageEditor.Render(ctx, new AblageEditor.Model(text, note, baseVersion,
       ctx.T("ablage.ed.state", AblageText.I(file.Version), AblageText.Stamp(ctx, file.Updated)),
-      AblageUrls.File(ctx, file.Id), ctx.Request.IsPost, asked), progressive: false));
+      AblageUrls.File(ctx, file.Id), ctx.Request.IsPost, asked), backOffice: false));
 
     return Page(ctx, ctx.T("ablage.pub.editTitle", AblagePrint.StripExt(file.Shown)), sb.ToString());
   }
@@ -889,7 +889,7 @@ public static class AblagePublic
     // A tag takes priority over a search term. Example: ?q=plan&tag=haus runs only the tag search
     // for "haus".
     if (tag.Length > 0) hits = await store.TaggedAsync(tag, readable, ct);
-    else hits = await store.SearchAsync(q, readable, limit: 100, ct: ct);
+    else hits = await store.SearchAsync(q, readable, max: 100, ct: ct);
 
     var sb = new StringBuilder();
     sb.Append(Toolbar(ctx, v, q));
@@ -903,7 +903,7 @@ public static class AblagePublic
     {
       var tags = await store.TagsAsync(readable, ct);
       if (tags.Count > 0)
-        sb.Append("<p>").Append(string.Concat(tags.Select(t => $"<a class=\"ab-tag\" href=\"{AblageText.H(AblageUrls.Search(ctx, "", t.Tag))}\">{AblageText.H(t.Tag)} <small>{AblageText.I(t.Files)}</small></a> "))).Append("</p>");
+        sb.Append("<p>").Append(string.Concat(tags.Select(t => $"<a class=\"ab-tag\" href=\"{AblageText.H(AblageUrls.Search(ctx, "", t.Tag))}\">{AblageText.H(t.Tag)} <small>{AblageText.I(t.Count)}</small></a> "))).Append("</p>");
     }
     else if (hits.Count == 0)
       sb.Append("<div class=\"ab-empty\"><p>").Append(AblageText.H(ctx.T("ablage.pub.noHits"))).Append("</p></div>");

@@ -135,3 +135,15 @@ public static class AblageRights
         _ => ctx.T("ablage.rights.none"),
     };
 }
+
+/// <summary>What a viewer gets at a folder.</summary>
+public enum Access
+{
+    /// <summary>Refused: the folder is neither shown nor counted.</summary>
+    None = 0,
+    /// <summary>Another name for <see cref="None"/>.</summary>
+    Hidden = None,
+    Allowed,
+    /// <summary>Allowed once the request carries a second factor; the folder stays visible.</summary>
+    NeedsTwoFactor,
+}

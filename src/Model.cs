@@ -6,6 +6,10 @@ using System.Collections.Generic;
 
 namespace NorreRo.Plugin.Ablage;
 
+/// <summary>How a run is set; the flags combine.</summary>
+[Flags]
+public enum MdStyle { None = 0, Bold = 1, Italic = 2, Code = 4 }
+
 public sealed record MdRun(string Text, MdStyle Style = MdStyle.None, string? Href = null);
 
 /// <summary>Parsed markdown structure — an AST as a sequence of blocks.</summary>
