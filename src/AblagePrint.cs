@@ -122,12 +122,13 @@ public static class AblagePrint
         var doc = new DocLayout(ctx, lh, title);
         // Beginnt das Dokument selbst mit einer Ueberschrift der ersten Ebene, gilt die als
         // Titel, sonst kaeme er doppelt.
-        if (!(blocks.Count > 0 && blocks[0] is MdHeading { Level: 1 }))
-            doc.Title(title);
+        var own = blocks.Count > 0 && blocks[0] is MdHeading { Level: 1 };
+        if (own) doc.Block(blocks[0]);
+        else doc.Title(title);
         // The facts line comes after the title, or after the document's own first heading, and
         // before the remaining blocks.
         doc.Facts(facts);
-        foreach (var block in blocks) doc.Block(block);
+        foreach (var block in blocks.Skip(own ? 1 : 0)) doc.Block(block);
         return doc.ToBytes();
     }
 

@@ -139,6 +139,17 @@ public sealed class HostSession : IAsyncDisposable
         return (long)res["data"]!["id"]!;
     }
 
+    /// <summary>The Flate-compressed streams of a PDF (its pages' contents), inflated and read as WinAnsi (Latin-1 for äöüß).</summary>
+    public static List<string> PdfContents(byte[] pdf) =>
+        Regex.Matches(Encoding.Latin1.GetString(pdf), @"/Length (\d+) /Filter /FlateDecode >>\nstream\n").Select(m =>
+        {
+            using var z = new System.IO.Compression.ZLibStream(new MemoryStream(pdf, m.Index + m.Length, int.Parse(m.Groups[1].Value)),
+                System.IO.Compression.CompressionMode.Decompress);
+            using var text = new MemoryStream();
+            z.CopyTo(text);
+            return Encoding.Latin1.GetString(text.ToArray());
+        }).ToList();
+
     public static readonly byte[] Pdf = Encoding.ASCII.GetBytes("%PDF-1.4\n%test\n1 0 obj<<>>endobj\ntrailer<<>>\n%%EOF\n");
 
     /// <summary>Keeps cookies between requests the way a browser does; redirects are not followed.</summary>
