@@ -120,9 +120,9 @@ public static partial class AblageAdmin
     var history  = await store.ActivityAsync("file", file.Id, 50, ct);
     var folders  = tree.Flat(withTrashed: false)
       .Select(x => Ui.Option(AblageText.I(x.Folder.Id), new string('\u00A0', x.Depth * 3) + x.Folder.Name)).ToList();
-    // When the file's folder is missing, trashed or under a trashed one, it does not appear among the options. A "—"
-    // option carrying its id is then put first, so the select still shows the current value and
-    // saving keeps the folder.
+    // When the file's folder is missing, trashed or under a trashed one, it does not appear among
+    // the options. A "—" option carrying its id is then put first, so the select still shows the
+    // current value and saving keeps the folder.
     if (!tree.Exists(file.FolderId) || tree.IsGone(file.FolderId))
     {
       folders.Insert(0, Ui.Option(AblageText.I(file.FolderId), "—"));
