@@ -39,8 +39,8 @@ public class AdminJobsTests
 
         var created = await h.PostAsync(Section + "/folders/0", ("action", "save"), ("name", "Vorstand"), ("parent", "0"),
             ("read_mode", "roles"), ("read_roles", "vorstand"), ("write_mode", "roles"), ("write_roles", "lehrer"), ("templates", "on"));
-        var url = Location(created);
-        var html = await TextAsync(h, url);
+        var url = HostSession.To(created);
+        var html = await h.TextAsync(url);
         Assert.Contains("<dt>Lesen</dt><dd>Rollen: vorstand</dd><dt>Schreiben</dt><dd>Rollen: lehrer</dd>", html);
         Assert.Contains("name=\"templates\" checked>", html);
 
@@ -52,8 +52,8 @@ public class AdminJobsTests
         Assert.Contains("„Plan.pdf“ als Version 2 gespeichert.", await FollowAsync(h, await h.UploadAsync(url, [("action", "upload")], ("file", "Plan.pdf", HostSession.Pdf))));
 
         var doc = await h.PostAsync(url, ("action", "newDoc"), ("title", "Protokoll"));
-        Assert.Matches($"^{Section}/files/\\d+/edit$", Location(doc));
-        Assert.Contains("„Protokoll.md“ angelegt – jetzt schreiben.", await TextAsync(h, Location(doc)));
+        Assert.Matches($"^{Section}/files/\\d+/edit$", HostSession.To(doc));
+        Assert.Contains("„Protokoll.md“ angelegt – jetzt schreiben.", await h.TextAsync(HostSession.To(doc)));
     }
 
     [Fact]
@@ -68,7 +68,7 @@ public class AdminJobsTests
         var html = await PostAsync(h, url, ("action", "save"), ("name", "Vermerk"), ("title", "Der Vermerk"), ("tags", "akte"), ("description", ""), ("folder", $"{folder}"));
         Assert.Contains("Gespeichert.", html);
         Assert.Contains("value=\"Vermerk.md\"", html);
-        Assert.Contains("# Alt", await TextAsync(h, url + "/edit"));
+        Assert.Contains("# Alt", await h.TextAsync(url + "/edit"));
         Assert.Contains("Gespeichert als Version 2.", await PostAsync(h, url + "/edit", ("action", "save"), ("text", "# Neu\n"), ("base", "1"), ("note", "")));
         Assert.Contains("Version 3 gespeichert.", await FollowAsync(h, await h.UploadAsync(url, [("action", "version"), ("note", "")], ("file", "x.md", "# Drei\n"u8.ToArray()))));
         Assert.Contains("Version 1 ist wieder die aktuelle.", await PostAsync(h, url, ("action", "restoreVersion"), ("v", "1")));
@@ -93,7 +93,7 @@ public class AdminJobsTests
         await h.SignInAdminAsync();
         var url = $"{Section}/files/{id}";
 
-        var folder = Sent(await TextAsync(h, url), "folder");
+        var folder = Sent(await h.TextAsync(url), "folder");
         Assert.Contains("Gespeichert.", await PostAsync(h, url, ("action", "save"), ("name", "Alt.pdf"), ("title", "Neu"), ("tags", ""), ("description", ""), ("folder", folder)));
         var file = (await h.OpAsync("file.read", new { id }))["data"]!;
         Assert.Equal(sub, (long)file["folder"]!);
@@ -109,16 +109,16 @@ public class AdminJobsTests
         await h.FileAsync(folder, "Kassenbericht.pdf", HostSession.Pdf);
         await h.SignInAdminAsync();
 
-        var html = await TextAsync(h, Section + "/search");
+        var html = await h.TextAsync(Section + "/search");
         var form = Regex.Match(html, "<form([^>]*)>(?:(?!</form>).)*?name=\"q\"", RegexOptions.Singleline).Groups[1].Value;
         Assert.Contains("method=\"get\"", form);
         var action = Regex.Match(form, "action=\"([^\"]+)\"").Groups[1].Value;
-        var found = await TextAsync(h, action + "?q=beitrag");
+        var found = await h.TextAsync(action + "?q=beitrag");
         Assert.Contains($"<a href=\"{Section}/files/{rules}\">Beitragsordnung.pdf</a>", found);
         Assert.DoesNotContain("Kassenbericht.pdf", found);
 
         var tag = Regex.Match(html, "<a class=\"badge\" href=\"([^\"]+)\">satzung · 1</a>").Groups[1].Value;
-        Assert.Contains($"<a href=\"{Section}/files/{rules}\">Beitragsordnung.pdf</a>", await TextAsync(h, tag));
+        Assert.Contains($"<a href=\"{Section}/files/{rules}\">Beitragsordnung.pdf</a>", await h.TextAsync(tag));
     }
 
     [Fact]
@@ -144,10 +144,10 @@ public class AdminJobsTests
         html = await PostAsync(h, url, ("action", "empty"));
         Assert.Contains("2 Einträge endgültig gelöscht.", html);
         Assert.Contains("Der Papierkorb ist leer.", html);
-        html = await TextAsync(h, Section + "/folders");
+        html = await h.TextAsync(Section + "/folders");
         Assert.Contains("<strong>Zurück</strong>", html);
         Assert.DoesNotContain("<strong>Weg</strong>", html);
-        Assert.Contains("A.pdf", await TextAsync(h, $"{Section}/folders/{folder}"));
+        Assert.Contains("A.pdf", await h.TextAsync($"{Section}/folders/{folder}"));
     }
 
     [Fact]
@@ -158,7 +158,7 @@ public class AdminJobsTests
         var file = await h.FileAsync(folder, "Bericht.pdf", HostSession.Pdf);
         await h.SignInAdminAsync();
 
-        var html = await TextAsync(h, Section + "/log");
+        var html = await h.TextAsync(Section + "/log");
         Assert.Matches("<select data-f><option value=\"\">Alle</option><option value=\"file\">Dateien</option><option value=\"folder\">Ordner</option></select>", html);
         Assert.Matches($"<tr data-search=\"[^\"]*\" data-tags=\"file\">(?:(?!</tr>).)*<a href=\"{Section}/files/{file}\">Bericht.pdf</a>", html);
         Assert.Matches($"<tr data-search=\"[^\"]*\" data-tags=\"folder\">(?:(?!</tr>).)*<a href=\"{Section}/folders/{folder}\">Protokolle</a>", html);
@@ -175,7 +175,7 @@ public class AdminJobsTests
         await h.SignInAdminAsync();
 
         Assert.Contains($"<a class=\"stat tone-neutral\" href=\"{Section}/folders\"><span class=\"muted\">Dateien in der Ablage</span><span class=\"stat-value\">2</span><span class=\"muted\">1 im Papierkorb</span></a>",
-            await TextAsync(h, "/admin"));
+            await h.TextAsync("/admin"));
     }
 
     [Fact]
@@ -187,11 +187,11 @@ public class AdminJobsTests
         Assert.Contains("Einstellungen gespeichert.", await PostAsync(h, Section + "/_settings",
             ("title", "Vereinsakten"), ("maxMb", "1"), ("trashDays", "5"), ("twoFactor", "all")));
 
-        Assert.Contains("<h1>Vereinsakten</h1>", await TextAsync(h, "/ablage"));
+        Assert.Contains("<h1>Vereinsakten</h1>", await h.TextAsync("/ablage"));
         var big = HostSession.Pdf.Concat(new byte[1024 * 1024]).ToArray();
         Assert.Contains("Die Datei ist größer als 1 MB.", await FollowAsync(h, await h.UploadAsync($"{Section}/folders/{folder}", [("action", "upload")], ("file", "Gross.pdf", big))));
 
-        Assert.Contains("nach 5 Tagen", await TextAsync(h, Section + "/trash"));
+        Assert.Contains("nach 5 Tagen", await h.TextAsync(Section + "/trash"));
 
         await h.SignInMemberAsync(2);
         var res = await h.GetAsync($"/ablage/ordner/{folder}");
@@ -202,18 +202,8 @@ public class AdminJobsTests
     private static string Cell(string folder, string rule) =>
         $"<strong>{folder}</strong>(?:(?!</tr>).)*?</td><td><span class=\"nowrap\">{rule}</span>";
 
-    /// <summary>The page as its text reads: HTML entities decoded.</summary>
-    private static async Task<string> TextAsync(HostSession h, string url) => WebUtility.HtmlDecode(await h.PageAsync(url));
-
-    /// <summary>A redirect's target, asserting that it is one.</summary>
-    private static string Location(HttpResponseMessage res)
-    {
-        Assert.True(res.StatusCode == HttpStatusCode.Redirect, $"expected a redirect, got {(int)res.StatusCode}");
-        return res.Headers.Location!.OriginalString;
-    }
-
     /// <summary>The page a redirect leads to, with the message it carries.</summary>
-    private static async Task<string> FollowAsync(HostSession h, HttpResponseMessage res) => await TextAsync(h, Location(res));
+    private static async Task<string> FollowAsync(HostSession h, HttpResponseMessage res) => await h.TextAsync(HostSession.To(res));
 
     private static async Task<string> PostAsync(HostSession h, string url, params (string, string)[] fields) =>
         await FollowAsync(h, await h.PostAsync(url, fields));

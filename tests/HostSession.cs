@@ -2,7 +2,6 @@
 // the antiforgery token taken from a page as a browser would, and sign-in through the host's
 // own sign-in page.
 using System.Net;
-using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -68,6 +67,16 @@ public sealed class HostSession : IAsyncDisposable
         var body = await res.Content.ReadAsStringAsync();
         Assert.True(res.StatusCode == HttpStatusCode.OK, $"GET {url}: {(int)res.StatusCode} {body}");
         return body;
+    }
+
+    /// <summary>The page's text with HTML entities decoded, as a reader sees it; fails unless it answers 200.</summary>
+    public async Task<string> TextAsync(string url) => WebUtility.HtmlDecode(await PageAsync(url));
+
+    /// <summary>Where a redirect leads; fails unless the answer is one.</summary>
+    public static string To(HttpResponseMessage res)
+    {
+        Assert.True(res.StatusCode == HttpStatusCode.Redirect, $"expected a redirect, got {(int)res.StatusCode}");
+        return res.Headers.Location!.OriginalString;
     }
 
     /// <summary>The antiforgery token as a page carries it for whoever is signed in now.</summary>

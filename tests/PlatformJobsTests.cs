@@ -27,7 +27,6 @@ public class PlatformJobsTests
 
     private static async Task<JsonNode> Json(HostSession h, string url) => JsonNode.Parse(await h.PageAsync(url))!;
 
-    private static async Task<string> Html(HostSession h, string url) => WebUtility.HtmlDecode(await h.PageAsync(url));
 
     /// <summary>Anna (member 1, role vorstand) signs in and uploads a PDF into a folder her role may write.</summary>
     private static async Task<long> AnnaUploadsAsync(HostSession h, long folder)
@@ -94,7 +93,7 @@ public class PlatformJobsTests
             by => Assert.Equal("Gelöschtes Mitglied", by));
         await h.SignInAdminAsync();
         foreach (var page in new[] { "log", $"files/{file}", $"folders/{sub}", "trash" })
-            Assert.DoesNotContain("Anna", await Html(h, "/admin/p/ablage/" + page));
+            Assert.DoesNotContain("Anna", await h.TextAsync("/admin/p/ablage/" + page));
         Assert.Null((await h.EventAsync("host.member.export", new { id = 1 }))[0]);
     }
 

@@ -14,13 +14,6 @@ public class PublicJobsTests
 
     private static byte[] Text(string s) => Encoding.UTF8.GetBytes(s);
 
-    /// <summary>Where a redirect leads; fails unless the answer is one.</summary>
-    private static string To(HttpResponseMessage res)
-    {
-        Assert.True(res.StatusCode == HttpStatusCode.Redirect, $"expected a redirect, got {(int)res.StatusCode}");
-        return res.Headers.Location!.OriginalString;
-    }
-
     /// <summary>A folder members may read and Anna (role vorstand) may write.</summary>
     private static Task<long> WritableAsync(HostSession h, string name) =>
         h.FolderAsync(name, readMode: "members", writeMode: "roles", writeRoles: "vorstand");
@@ -29,7 +22,7 @@ public class PublicJobsTests
     private static async Task SettingsAsync(HostSession h, params (string, string)[] fields)
     {
         await h.SignInAdminAsync();
-        Assert.Equal("/admin/p/ablage/_settings", To(await h.PostAsync("/admin/p/ablage/_settings", fields)));
+        Assert.Equal("/admin/p/ablage/_settings", HostSession.To(await h.PostAsync("/admin/p/ablage/_settings", fields)));
     }
 
     private static async Task<JsonNode> DataAsync(HostSession h, string op, object args) => (await h.OpAsync(op, args))["data"]!;
@@ -85,19 +78,19 @@ public class PublicJobsTests
         var templates = await h.FolderAsync("Vorlagen", readMode: "members");
         var template = await h.FileAsync(templates, "Protokoll.md", Text("# {{titel}}\n\nProtokoll: {{name}}\n"));
         await h.SignInAdminAsync();
-        To(await h.PostAsync($"/admin/p/ablage/folders/{templates}", ("action", "save"), ("name", "Vorlagen"), ("read_mode", "members"), ("templates", "on")));
+        HostSession.To(await h.PostAsync($"/admin/p/ablage/folders/{templates}", ("action", "save"), ("name", "Vorlagen"), ("read_mode", "members"), ("templates", "on")));
         await h.SignInMemberAsync(1);
         var url = $"/ablage/ordner/{id}";
-        var sub = To(await h.PostAsync(url, ("action", "mkdir"), ("name", "Kasse"), ("description", "")));
+        var sub = HostSession.To(await h.PostAsync(url, ("action", "mkdir"), ("name", "Kasse"), ("description", "")));
         Assert.EndsWith("?m=folderCreated", sub);
-        Assert.Equal(url + "?m=saved", To(await h.PostAsync(url, ("action", "rename"), ("name", "Vorstandssachen"), ("description", "Nur intern"))));
-        Assert.Equal(url + "?m=trashed", To(await h.PostAsync(url, ("action", "trashFile"), ("id", old.ToString()))));
-        Assert.Equal(url + "?m=trashed", To(await h.PostAsync(sub.Split('?')[0], ("action", "trash"))));
+        Assert.Equal(url + "?m=saved", HostSession.To(await h.PostAsync(url, ("action", "rename"), ("name", "Vorstandssachen"), ("description", "Nur intern"))));
+        Assert.Equal(url + "?m=trashed", HostSession.To(await h.PostAsync(url, ("action", "trashFile"), ("id", old.ToString()))));
+        Assert.Equal(url + "?m=trashed", HostSession.To(await h.PostAsync(sub.Split('?')[0], ("action", "trash"))));
         var page = await h.PageAsync(url);
         Assert.Contains("Vorstandssachen", page);
         Assert.DoesNotContain("Kasse", page);
         Assert.DoesNotContain("Alt.pdf", page);
-        var editor = To(await h.PostAsync(url, ("action", "newDoc"), ("title", "Sitzung März"), ("template", template.ToString())));
+        var editor = HostSession.To(await h.PostAsync(url, ("action", "newDoc"), ("title", "Sitzung März"), ("template", template.ToString())));
         Assert.EndsWith("/bearbeiten?m=docCreated", editor);
         Assert.Contains("# Sitzung März\n\nProtokoll: Anna Vorstand", await h.PageAsync(editor));
     }
@@ -117,15 +110,15 @@ public class PublicJobsTests
         Assert.Contains("value=\"restoreVersion\"", page);
         Assert.Contains("class=\"ab-history\"", page);
         Assert.Contains($"<iframe src=\"/ablage/datei/{pdf}/download?inline=1\"", await h.PageAsync($"/ablage/datei/{pdf}"));
-        Assert.Equal(url + "?m=saved", To(await h.PostAsync(url, ("action", "edit"), ("name", "Bericht"), ("title", "Jahresbericht 2025"),
+        Assert.Equal(url + "?m=saved", HostSession.To(await h.PostAsync(url, ("action", "edit"), ("name", "Bericht"), ("title", "Jahresbericht 2025"),
             ("tags", "Bericht, 2025"), ("description", "Für die Versammlung"), ("folder", id.ToString()))));
-        Assert.Equal(url + "?m=versionRestored", To(await h.PostAsync(url, ("action", "restoreVersion"), ("v", "1"))));
+        Assert.Equal(url + "?m=versionRestored", HostSession.To(await h.PostAsync(url, ("action", "restoreVersion"), ("v", "1"))));
         page = await h.PageAsync(url);
         Assert.Contains("Jahresbericht 2025", page);
         Assert.Contains("erste Fassung", page);
         Assert.DoesNotContain("zweite", page);
-        Assert.EndsWith("?m=pdfStored", To(await h.PostAsync(url, ("action", "storePdf"))));
-        Assert.Equal($"/ablage/ordner/{id}?m=trashed", To(await h.PostAsync(url, ("action", "trash"))));
+        Assert.EndsWith("?m=pdfStored", HostSession.To(await h.PostAsync(url, ("action", "storePdf"))));
+        Assert.Equal($"/ablage/ordner/{id}?m=trashed", HostSession.To(await h.PostAsync(url, ("action", "trash"))));
         Assert.Equal(["Bericht.pdf", "Plan.pdf"], (await FilesInAsync(h, id)).Select(f => (string)f!["name"]!).Order());
     }
 
@@ -158,13 +151,13 @@ public class PublicJobsTests
         await h.SignInMemberAsync(1);
         (string, string)[] into = [("folder", id.ToString())];
         Assert.Equal($"/ablage/ordner/{id}?m=uploaded&n=2",
-            To(await h.UploadAsync("/ablage/hochladen", into, ("file", "Plan.pdf", Pdf), ("file", "Liste.csv", Text("a;b\n1;2\n")))));
-        var again = To(await h.UploadAsync("/ablage/hochladen", into, ("file", "Plan.pdf", Pdf)));
+            HostSession.To(await h.UploadAsync("/ablage/hochladen", into, ("file", "Plan.pdf", Pdf), ("file", "Liste.csv", Text("a;b\n1;2\n")))));
+        var again = HostSession.To(await h.UploadAsync("/ablage/hochladen", into, ("file", "Plan.pdf", Pdf)));
         Assert.Equal($"/ablage/ordner/{id}?m=uploaded&n=1&v=1", again);
         Assert.Contains("Davon war eine schon da", await h.PageAsync(again));
         var plan = (long)(await FilesInAsync(h, id)).First(f => (string)f!["name"]! == "Plan.pdf")!["id"]!;
         Assert.Equal($"/ablage/datei/{plan}?m=versionUploaded",
-            To(await h.UploadAsync("/ablage/hochladen", [("file_id", plan.ToString()), ("note", "korrigiert")], ("file", "Plan-neu.pdf", Pdf))));
+            HostSession.To(await h.UploadAsync("/ablage/hochladen", [("file_id", plan.ToString()), ("note", "korrigiert")], ("file", "Plan-neu.pdf", Pdf))));
         var versions = (await DataAsync(h, "file.read", new { id = plan }))["versions"]!.AsArray();
         Assert.Equal(3, versions.Count);
         Assert.Contains(versions, v => (string)v!["note"]! == "korrigiert");
@@ -185,8 +178,8 @@ public class PublicJobsTests
         var shown = await preview.Content.ReadAsStringAsync();
         Assert.Contains("data-view=\"split\"", shown);
         Assert.Contains("<strong>neu</strong>", shown);
-        Assert.Equal($"/ablage/datei/{doc}?m=docSaved", To(await h.PostAsync(url, ("action", "save"), ("base", "1"), ("text", "**neu**"), ("note", "kürzer"))));
-        Assert.Equal($"/ablage/datei/{doc}?m=docUnchanged", To(await h.PostAsync(url, ("action", "save"), ("base", "2"), ("text", "**neu**"))));
+        Assert.Equal($"/ablage/datei/{doc}?m=docSaved", HostSession.To(await h.PostAsync(url, ("action", "save"), ("base", "1"), ("text", "**neu**"), ("note", "kürzer"))));
+        Assert.Equal($"/ablage/datei/{doc}?m=docUnchanged", HostSession.To(await h.PostAsync(url, ("action", "save"), ("base", "2"), ("text", "**neu**"))));
         var read = await DataAsync(h, "doc.read", new { id = doc });
         Assert.Equal(2, (int)read["version"]!);
         Assert.Equal("**neu**", (string)read["text"]!);
@@ -262,8 +255,8 @@ public class PublicJobsTests
         var page = await h.PageAsync("/ablage/papierkorb");
         Assert.Contains("Altakten", page);
         Assert.Contains("Entwurf.pdf", page);
-        Assert.Equal($"/ablage/ordner/{sub}?m=restored", To(await h.PostAsync("/ablage/papierkorb", ("action", "restoreFolder"), ("id", sub.ToString()))));
-        Assert.Equal($"/ablage/datei/{file}?m=restored", To(await h.PostAsync("/ablage/papierkorb", ("action", "restoreFile"), ("id", file.ToString()))));
+        Assert.Equal($"/ablage/ordner/{sub}?m=restored", HostSession.To(await h.PostAsync("/ablage/papierkorb", ("action", "restoreFolder"), ("id", sub.ToString()))));
+        Assert.Equal($"/ablage/datei/{file}?m=restored", HostSession.To(await h.PostAsync("/ablage/papierkorb", ("action", "restoreFile"), ("id", file.ToString()))));
         Assert.Contains("Der Papierkorb ist leer.", await h.PageAsync("/ablage/papierkorb"));
         Assert.Contains("Entwurf.pdf", await h.PageAsync($"/ablage/ordner/{id}"));
     }
@@ -274,7 +267,7 @@ public class PublicJobsTests
         await using var h = await HostSession.StartAsync();
         var id = await h.FolderAsync("Vorstand", readMode: "roles", readRoles: "vorstand");
         var file = await h.FileAsync(id, "Kasse.pdf", Pdf);
-        Assert.Equal($"/anmelden?returnUrl=%2Fablage%2Fordner%2F{id}", To(await h.GetAsync($"/ablage/ordner/{id}")));
+        Assert.Equal($"/anmelden?returnUrl=%2Fablage%2Fordner%2F{id}", HostSession.To(await h.GetAsync($"/ablage/ordner/{id}")));
         Assert.Equal(HttpStatusCode.NotFound, (await h.GetAsync("/ablage/ordner/999")).StatusCode);
         await h.SignInMemberAsync(2);
         foreach (var url in new[] { $"/ablage/ordner/{id}", $"/ablage/datei/{file}", $"/ablage/datei/{file}/download" })
@@ -288,7 +281,7 @@ public class PublicJobsTests
         var id = await WritableAsync(h, "Vorstand");
         await SettingsAsync(h, ("twoFactor", "all"));
         await h.SignInMemberAsync(1);
-        Assert.Equal($"/anmelden/sicherheit?pflicht=1&returnUrl=%2Fablage%2Fordner%2F{id}", To(await h.GetAsync($"/ablage/ordner/{id}")));
+        Assert.Equal($"/anmelden/sicherheit?pflicht=1&returnUrl=%2Fablage%2Fordner%2F{id}", HostSession.To(await h.GetAsync($"/ablage/ordner/{id}")));
         await h.ConfirmSecondFactorAsync();
         Assert.Contains("value=\"mkdir\"", await h.PageAsync($"/ablage/ordner/{id}"));
     }
