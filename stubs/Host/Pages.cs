@@ -1,7 +1,8 @@
 // Stand-in for the site platform: the pages a browser reaches. The plug-in's public routes (also
 // under /en), its back-office pages below /admin/p/{plugin}/, the dashboard /admin and a start
 // page /; WriteAsync serves every PluginResult. Both layouts are bare HTML with the Ui renderer's
-// few lines of CSS. PostsPerMinute of a route is not enforced: the stand-in has no rate limiting.
+// few lines of CSS, and show an icon-only control by its label. PostsPerMinute of a route is not
+// enforced: the stand-in has no rate limiting.
 using System.Net;
 using System.Text;
 using Microsoft.AspNetCore.Antiforgery;
@@ -24,7 +25,11 @@ internal static class Pages
     private const string HostCss =
         "body{font-family:system-ui,sans-serif;margin:0;line-height:1.45}main{max-width:1100px;margin:0 auto;padding:16px 20px}\n" +
         ".host-bar{display:flex;flex-wrap:wrap;gap:14px;align-items:center;padding:8px 20px;border-bottom:1px solid #ccc;background:#f6f6f6}.host-bar .grow{flex:1}\n" +
-        ".host-nav a.active{font-weight:700}.host-flash{padding:8px 12px;border:1px solid #9c9;background:#efe}.host-flash.host-error{border-color:#c99;background:#fee}\n";
+        ".host-nav a.active{font-weight:700}.host-flash{padding:8px 12px;border:1px solid #9c9;background:#efe}.host-flash.host-error{border-color:#c99;background:#fee}\n" +
+        // No icon font here: an icon-only control shows its own label (the icon's aria-label, the
+        // ab-sr text beside the icon, or the button's title).
+        "i.ti[aria-label]::before{content:attr(aria-label);font-style:normal}.ti+.ab-sr{position:static;width:auto;height:auto;clip:auto}\n" +
+        "button[title]:has(>.ti[aria-hidden]:only-child){width:auto;padding-inline:6px;white-space:nowrap}button[title]:has(>.ti[aria-hidden]:only-child)::after{content:attr(title)}\n";
 
     public static string H(string? s) => WebUtility.HtmlEncode(s ?? "");
 

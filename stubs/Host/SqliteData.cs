@@ -3,7 +3,7 @@
 // call opens a pooled connection and runs one statement. Table and column names come only from the
 // declaration (a query naming anything else is refused), and every value is a parameter.
 // Int is stored as INTEGER (long), Text as TEXT, Timestamp as UTC ISO-8601 text, so ordering and
-// LessThan compare them correctly.
+// LessThan compare them correctly. Ids are AUTOINCREMENT: a purged row's id is never given again.
 using System.Collections;
 using System.Globalization;
 using System.Text.RegularExpressions;
@@ -57,7 +57,7 @@ public sealed class SqliteData : IDataBuilder, IPluginData
         foreach (var table in _tables.Values)
         {
             var columns = table.Columns.Select(ColumnSql);
-            Execute(connection, $"CREATE TABLE IF NOT EXISTS {Quote(table.Name)} (id INTEGER PRIMARY KEY, {string.Join(", ", columns)})");
+            Execute(connection, $"CREATE TABLE IF NOT EXISTS {Quote(table.Name)} (id INTEGER PRIMARY KEY AUTOINCREMENT, {string.Join(", ", columns)})");
 
             var existing = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             using (var command = connection.CreateCommand())
