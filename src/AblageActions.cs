@@ -209,7 +209,7 @@ public static class AblageActions
                 $"read: {(rights.ReadMode.Length == 0 ? "inherit" : rights.ReadMode)} {rights.ReadRoles} · write: {(rights.WriteMode.Length == 0 ? "inherit" : rights.WriteMode)} {rights.WriteRoles}".Trim(), ct);
         // A plain edit entry is written only when the name stayed the same, since a rename entry
         // already marks the change.
-        if (description != f.Description && name == f.Name)
+        if (AblageText.Para(description, 1000) != f.Description && name == f.Name)
             await LogAsync(store, who, "folder.edit", "folder", f.Id, name, "", ct);
 
         return null;
@@ -344,7 +344,14 @@ public static class AblageActions
         }
         else fileId = existing.Id;
 
-        var stored = await StoreVersionAsync(ctx, store, who, fileId, name, ext, content, note, maxBytes, ct);
+        Stored stored;
+        try { stored = await StoreVersionAsync(ctx, store, who, fileId, name, ext, content, note, maxBytes, ct); }
+        catch
+        {
+            // A row created by this call is removed when storing throws too, e.g. on cancellation.
+            if (isNew) await store.Files.DeleteAsync(fileId, CancellationToken.None);
+            throw;
+        }
         if (stored.Error is not null)
         {
             // Only a row created by this call is removed; an existing file keeps its previous

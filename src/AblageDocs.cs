@@ -99,7 +99,8 @@ public static class AblageDocs
         // If the latest version cannot be read (null), the text is treated as changed and a write
         // is attempted.
         var before = await ReadTextAsync(ctx, store, file, 0, ct);
-        if (before is not null && before == text)
+        // Empty text is stored as a single newline (see WriteAsync), so it is compared in that form.
+        if (before is not null && before == (text.Length == 0 ? "\n" : text))
         {
             return new SaveResult(file, false, null); // unchanged
         }

@@ -853,7 +853,10 @@ public static class AblagePublic
     // Nur echte Herunterlader zählen; im Browser angezeigt wird nicht gezählt.
     var show = inline && AblageText.Inline(ver.Ext);
     // Only real downloads raise the "downloads" counter by 1.
-    if (!show) await store.Files.IncrementAsync(file.Id, "downloads", 1, ct: ct);
+    // The opened stream is disposed if the count fails, as it is not handed to the response then.
+    if (!show)
+      try { await store.Files.IncrementAsync(file.Id, "downloads", 1, ct: ct); }
+      catch { await stream.DisposeAsync(); throw; }
 
     // Der Name bekommt die Endung dieser Fassung.
     var name = AblageText.WithExt(file.Name, ver.Ext);
