@@ -8,8 +8,6 @@
  * AblagePublic. TrashAsync restores or purges folders and files one at a time, or empties the
  * whole trash.
  */
-using System.Runtime.ExceptionServices;
-using NorreRo.Plugin;
 using static System.FormattableString;
 
 namespace NorreRo.Plugin.Ablage;
@@ -355,7 +353,7 @@ public static partial class AblageAdmin
     // neither a tag nor a query the hit list is empty.
     var hits = tag.Length > 0
       ? await store.TaggedAsync(tag, all, ct)
-      : q.Length > 0 ? await store.SearchAsync(q, all, 300, ct) : (IReadOnlyList<FileItem>)Array.Empty<FileItem>();
+      : q.Length > 0 ? await store.SearchAsync(q, all, 300, ct) : Array.Empty<FileItem>();
     var cloud = await store.TagsAsync(all, ct);
 
     // The form sends by GET to the search page itself, so the query ends up in its own URL.

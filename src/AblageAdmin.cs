@@ -8,9 +8,6 @@
  * folder instead of a folder's contents.
  */
 using System.Globalization;
-using System.Runtime.ExceptionServices;
-using NorreRo.Plugin;
-using static System.FormattableString;
 
 namespace NorreRo.Plugin.Ablage;
 

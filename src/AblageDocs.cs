@@ -10,7 +10,6 @@
 using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
-using NorreRo.Plugin;
 
 namespace NorreRo.Plugin.Ablage;
 

@@ -528,7 +528,7 @@ public static class AblageMarkdown
                 var end = i;
                 while (end < s.Length && !char.IsWhiteSpace(s[end]) && s[end] != '<' && s[end] != HardBreak)
                     end++;
-                while (end > i && (".,;:!?)\"'".Contains(s[end - 1]))) end--;
+                while (end > i && ".,;:!?)\"'".Contains(s[end - 1])) end--;
                 var candidate = s[i..end];
                 var safe = SafeUrl(candidate);
                 if (safe != null)

@@ -8,16 +8,8 @@
  * arguments of an undo operation; those undo operations (folder.remove/restore,
  * file.remove/restore, doc.revert) are registered and handled like any other.
  */
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
-using System.Linq;
-using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Threading;
-using System.Threading.Tasks;
-using NorreRo.Plugin;
 
 namespace NorreRo.Plugin.Ablage;
 

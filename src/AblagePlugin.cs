@@ -131,7 +131,7 @@ public sealed class AblagePlugin : IPlugin
     {
         // A missing "q", or one that is not a string, becomes empty and is rejected by the length
         // check below.
-        var q = (payload?["q"] is JsonValue qv && qv.TryGetValue<string>(out var qs) ? qs : "");
+        var q = payload?["q"] is JsonValue qv && qv.TryGetValue<string>(out var qs) ? qs : "";
         // Without a usable "max" the limit is 5. A given value is clamped to 1..20, so 50 becomes
         // 20 and 0 becomes 1.
         var max = payload?["max"] is JsonValue mv && mv.TryGetValue<int>(out var m) ? Math.Clamp(m, 1, 20) : 5;

@@ -9,8 +9,6 @@
  */
 using System.Globalization;
 using System.Text;
-using NorreRo.Plugin;
-
 
 namespace NorreRo.Plugin.Ablage;
 

@@ -4,8 +4,6 @@
  * CanWrite then test that rule against the Viewer's sign-in, roles, admin flag and two-factor
  * state. Roots runs CanRead over the whole tree, and Describe turns a rule into display text.
  */
-using NorreRo.Plugin.Abstractions;
-
 namespace NorreRo.Plugin.Ablage;
 
 /// <summary>The things that can be decided about a folder: who may open it, and who may put files into it.</summary>

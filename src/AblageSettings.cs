@@ -2,8 +2,6 @@
  * Registers the area's four admin settings and reads them back with fallbacks and clamps, so
  * callers get usable values from blank or out-of-range entries.
  */
-using NorreRo.Plugin.Abstractions;
-
 namespace NorreRo.Plugin.Ablage;
 
 /// <summary>What the admin's area is called and how much it holds.</summary>

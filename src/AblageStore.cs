@@ -7,8 +7,6 @@
  * Callers pass the folder ids the result may come from, and an empty id set returns an empty list
  * before any query runs.
  */
-using NorreRo.Plugin.Abstractions;
-
 namespace NorreRo.Plugin.Ablage;
 
 public sealed class AblageStore

@@ -4,9 +4,6 @@
 // Schlüssel: „ablage.“ + Abschnitt + Name. Texte mit „{0}“ (Platzhaltern) sind Sätze mit einer
 // Zahl, einem Namen oder einer Fehlermeldung.
 
-using System.Collections.Generic;
-using System.Linq;
-
 namespace NorreRo.Plugin.Ablage;
 
 /// <summary>

@@ -4,7 +4,6 @@
  * AblageText.I, and download, edit and PDF addresses extend the file page address. Search uses the
  * tag when one is given and the text otherwise, escaping whichever it uses.
  */
-using NorreRo.Plugin.Abstractions;
 namespace NorreRo.Plugin.Ablage;
 
 /// <summary>

@@ -2,8 +2,6 @@
  * Immutable records that describe a parsed markdown document as a flat sequence of blocks, with
  * text held as styled runs.
  */
-using System.Collections.Generic;
-
 namespace NorreRo.Plugin.Ablage;
 
 /// <summary>How a run is set; the flags combine.</summary>

@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-
 namespace NorreRo.Plugin.Ablage;
 
 /// <summary>An Ablage Ordner.</summary>
