@@ -207,7 +207,7 @@ internal static class AblageEditor
         sb.Append("<div class=\"abe-pane abe-pane--write\" data-abe-pane=\"write\"><div class=\"abe-sheet abe-sheet--write\">")
           .Append("<label class=\"abe-sr\" for=\"abe-text\">").Append(AblageText.H(ctx.T("ablage.pub.text"))).Append("</label>")
           .Append("<textarea id=\"abe-text\" name=\"text\" class=\"abe-text\" rows=\"24\" spellcheck=\"true\" maxlength=\"")
-          .Append(AblageText.I(200000L)).Append("\" placeholder=\"")
+          .Append(AblageText.I(AblageDocs.MaxTextChars)).Append("\" placeholder=\"")
           .Append(AblageText.H(ctx.T("ablage.ed.placeholder"))).Append("\">")
           .Append(AblageText.H(m.Text)).Append("</textarea></div></div>");
         // The preview note paragraph starts empty and hidden. The server never fills it, and its

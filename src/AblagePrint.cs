@@ -111,8 +111,8 @@ public static class AblagePrint
         var lh = await LetterheadAsync(ctx, ct);
         // A trailing ".md" is removed in any case, so "Notes.MD" becomes "Notes", while other
         // extensions stay in the title.
-        return Document(ctx, lh, file.Shown.EndsWith(".md", StringComparison.OrdinalIgnoreCase)
-            ? file.Shown[..^3] : file.Shown, markdown, ctx.T("ablage.print.facts", AblageText.Day(ctx, file.Updated), AblageText.I(file.Version)));
+        return Document(ctx, lh, file.Shown.EndsWith(AblageDocs.Ext, StringComparison.OrdinalIgnoreCase)
+            ? file.Shown[..^AblageDocs.Ext.Length] : file.Shown, markdown, ctx.T("ablage.print.facts", AblageText.Day(ctx, file.Updated), AblageText.I(file.Version)));
     }
 
     /// <summary>Reiner Satz eines Briefbogens, ohne das Portal dafuer vorauszusetzen.</summary>

@@ -242,7 +242,7 @@ public static class AblagePublic
     var folders = tree.Children(f.Id).Count(c => !c.IsTrashed && AblageRights.CanRead(tree, v, c.Id) != Access.Hidden);
     // The globe icon appears only when the effective read rule for this folder has Mode "public";
     // every other mode shows the lock.
-    var icon = AblageRights.Read(tree, f.Id).Mode == "public" ? "ti-world" : "ti-lock";
+    var icon = AblageRights.Read(tree, f.Id).Mode == AblageRights.Public ? "ti-world" : "ti-lock";
 
     var sb = new StringBuilder("<a class=\"ab-folder\" href=\"").Append(AblageUrls.Folder(ctx, f.Id)).Append("\">")
       .Append("<i class=\"ti ti-folder\" aria-hidden=\"true\"></i><span><strong>").Append(AblageText.H(f.Name)).Append("</strong>");
@@ -357,7 +357,7 @@ public static class AblagePublic
     if (folder.Description.Length > 0) sb.Append("<p class=\"ab-lead\">").Append(AblageText.H(folder.Description)).Append("</p>");
     // The lock or globe icon plus a translated description of who may read this folder.
     sb.Append("<p class=\"ab-muted ab-small\"><i class=\"ti ")
-      .Append(AblageRights.Read(tree, id).Mode == "public" ? "ti-world" : "ti-lock").Append("\" aria-hidden=\"true\"></i> ")
+      .Append(AblageRights.Read(tree, id).Mode == AblageRights.Public ? "ti-world" : "ti-lock").Append("\" aria-hidden=\"true\"></i> ")
       .Append(AblageText.H(ctx.T("ablage.pub.whoReads", AblageRights.Describe(ctx, AblageRights.Read(tree, id))))).Append("</p></div>");
     // The backoffice shortcut is offered only to admins who can also write here.
     if (write == Access.Allowed && v.Admin)
