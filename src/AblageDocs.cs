@@ -105,24 +105,24 @@ public static class AblageDocs
         }
         // The record is loaded again because the passed item may be stale. A file trashed
         // meanwhile gives the noFile error.
-        var now2 = await store.FileAsync(file.Id, ct);
-        if (now2 is null || now2.IsTrashed)
+        var current = await store.FileAsync(file.Id, ct);
+        if (current is null || current.IsTrashed)
         {
             return new SaveResult(file, false, ctx.T("ablage.err.noFile"));
         }
         // A baseVersion of 0 skips the conflict check. With base 3 while the record is at 4,
         // nothing is written and the current record is returned with its version and last editor's
         // name.
-        if (baseVersion > 0 && baseVersion != now2.Version)
+        if (baseVersion > 0 && baseVersion != current.Version)
         {
-            return new SaveResult(now2, false, ctx.T("ablage.err.docChanged",
-                AblageText.I(now2.Version), now2.UpdatedName));
+            return new SaveResult(current, false, ctx.T("ablage.err.docChanged",
+                AblageText.I(current.Version), current.UpdatedName));
         }
-        // Passing now2 as the target appends a version to the existing file under the same folder
+        // Passing current as the target appends a version to the existing file under the same folder
         // and name.
-        var up = await WriteAsync(ctx, store, who, now2.FolderId, now2.Name, text,
-            now2, note, ct);
-        return new SaveResult(up.File ?? now2, up.Error is null, up.Error);
+        var up = await WriteAsync(ctx, store, who, current.FolderId, current.Name, text,
+            current, note, ct);
+        return new SaveResult(up.File ?? current, up.Error is null, up.Error);
     }
 
     /// <summary>File name of a document from its title: the title, cleaned, + ".md".</summary>

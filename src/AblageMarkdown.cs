@@ -345,28 +345,28 @@ public static class AblageMarkdown
         if (cells.EndsWith('|') && !cells.EndsWith(@"\|", StringComparison.Ordinal))
             cells = cells[..^1];
         var result = new List<string>();
-        var start = new StringBuilder();
+        var cell = new StringBuilder();
         for (var i = 0; i < cells.Length; i++)
         {
             // "\|" inside a cell becomes a literal pipe and does not split, so "| a | b\|c |"
             // gives the cells "a" and "b|c".
             if (cells[i] == '\\' && i + 1 < cells.Length && cells[i + 1] == '|')
             {
-                start.Append('|');
+                cell.Append('|');
                 i++;
                 continue;
             }
             if (cells[i] == '|')
             {
-                result.Add(start.ToString().Trim());
-                start.Clear();
+                result.Add(cell.ToString().Trim());
+                cell.Clear();
                 continue;
             }
-            start.Append(cells[i]);
+            cell.Append(cells[i]);
         }
         // The last cell is always added, and empty cells between adjacent pipes are kept, so
         // "a||b" gives three cells.
-        result.Add(start.ToString().Trim());
+        result.Add(cell.ToString().Trim());
         return result;
     }
 

@@ -322,8 +322,8 @@ public static class AblagePublic
           // The file must exist, not already be trashed, and sit in this very folder. This page's
           // write right therefore cannot be used to trash a file from elsewhere by changing the
           // posted id.
-          if (long.TryParse(ctx.Request.F("id"), out var fid) && await store.FileAsync(fid, ct) is { IsTrashed: false } f2 && f2.FolderId == id)
-          { await AblageActions.TrashFileAsync(store, who, f2, ct); return PluginResult.Redirect(AblageUrls.Folder(ctx, id) + "?m=trashed"); }
+          if (long.TryParse(ctx.Request.F("id"), out var fid) && await store.FileAsync(fid, ct) is { IsTrashed: false } file && file.FolderId == id)
+          { await AblageActions.TrashFileAsync(store, who, file, ct); return PluginResult.Redirect(AblageUrls.Folder(ctx, id) + "?m=trashed"); }
           return NotFound(ctx);
 
         // Creates a document and opens it straight in the editor. An error, such as a template
@@ -533,8 +533,8 @@ public static class AblagePublic
 
         case "restoreVersion":
           // A version number that does not parse is reported as an error before any store call.
-          if (!long.TryParse(ctx.Request.F("v"), out var vv)) { error = ctx.T("ablage.err.noVersion"); break; }
-          error = await AblageActions.RestoreVersionAsync(ctx, store, who, file, vv, ct);
+          if (!long.TryParse(ctx.Request.F("v"), out var version)) { error = ctx.T("ablage.err.noVersion"); break; }
+          error = await AblageActions.RestoreVersionAsync(ctx, store, who, file, version, ct);
           if (error != null) break;
           return PluginResult.Redirect(AblageUrls.File(ctx, file.Id) + "?m=versionRestored");
 
@@ -750,8 +750,8 @@ public static class AblagePublic
 
       // AblageEditor.Live may answer the request itself. If it returns a result, that is sent
       // instead of the page.
-      var wait = AblageEditor.Live(ctx, text);
-      if (wait is not null) return wait;
+      var live = AblageEditor.Live(ctx, text);
+      if (live is not null) return live;
 
       if (ctx.Request.Action == "save")
       {
@@ -770,8 +770,7 @@ public static class AblagePublic
     else
     {
       // On GET the editor starts from the current stored text, or empty if none can be read.
-      var t = await AblageDocs.ReadTextAsync(ctx, store, file, 0, ct);
-      text = t ?? "";
+      text = await AblageDocs.ReadTextAsync(ctx, store, file, 0, ct) ?? "";
     }
 
     var sb = new StringBuilder();
@@ -1042,8 +1041,8 @@ public static class AblagePublic
       await using var stream = up.OpenRead();
       var result = await AblageActions.UploadAsync(ctx, store, who, folderId, up.FileName, stream, into,
         AblageText.Line(ctx.Request.F("note"), 200), max, ct);
-      // A folder upload can still end up as a new version (NewVersion), presumably of a matching
-      // file. These are counted apart, so the message can report them.
+      // A folder upload becomes a new version (NewVersion) when the folder already holds a file of
+      // that name. These are counted apart, so the message can report them.
       if (result.Error == null) { ok++; if (result.NewVersion) asVersion++; }
       else problems.Add((up.FileName, result.Error));
     }
