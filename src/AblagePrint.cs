@@ -144,7 +144,7 @@ public static class AblagePrint
 
     public static string StripExt(string name)
     {
-        var ext = System.IO.Path.GetExtension(name);
+        var ext = Path.GetExtension(name);
         // Strips the last extension only when the name is more than that extension.
         // "report.tar.gz" gives "report.tar", while ".env" stays as it is.
         return ext.Length > 0 && ext.Length < name.Length ? name[..^ext.Length] : name;

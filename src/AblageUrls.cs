@@ -36,7 +36,7 @@ public static class AblageUrls
     {
         // Collects the query parts in order, so that "?" and "&" are added only when at least one
         // part exists.
-        var suffix = new System.Collections.Generic.List<string>();
+        var suffix = new List<string>();
         // A version of zero or below adds no parameter, which means the current version.
         if (version > 0) suffix.Add("v=" + AblageText.I(version));
         if (inline)      suffix.Add("inline=1");
@@ -48,8 +48,8 @@ public static class AblageUrls
     /// <summary>URL zur Suche.</summary>
     public static string Search(IPluginContext ctx, string q = "", string tag = "")
         => Base(ctx) + "/suche"
-           + (tag.Length > 0 ? "?tag=" + System.Uri.EscapeDataString(tag)
-             : q.Length > 0 ? "?q=" + System.Uri.EscapeDataString(q) : "");
+           + (tag.Length > 0 ? "?tag=" + Uri.EscapeDataString(tag)
+             : q.Length > 0 ? "?q=" + Uri.EscapeDataString(q) : "");
 
     /// <summary>URL zum Papierkorb.</summary>
     public static string Trash(IPluginContext ctx)
