@@ -98,8 +98,8 @@ public static class AblageDocs
         // If the latest version cannot be read (null), the text is treated as changed and a write
         // is attempted.
         var before = await ReadTextAsync(ctx, store, file, 0, ct);
-        // Empty text is stored as a single newline (see WriteAsync), so it is compared in that form.
-        if (before is not null && before == (text.Length == 0 ? "\n" : text))
+        // Compared in its stored form, so saving empty text over an empty document changes nothing.
+        if (before is not null && before == StoredForm(text))
         {
             return new SaveResult(file, false, null); // unchanged
         }
@@ -191,12 +191,14 @@ public static class AblageDocs
         return (r.File, null);
     }
 
+    /// <summary>Empty text is stored as a single newline, so the stored file never has zero bytes.</summary>
+    private static string StoredForm(string? text) => string.IsNullOrEmpty(text) ? "\n" : text;
+
     private static async Task<AblageActions.UploadResult> WriteAsync(IPluginContext ctx, AblageStore store, Actor who,
         long folderId, string name, string? text, FileItem? into, string? note,
         CancellationToken ct, string createdAction = "upload")
     {
-        // Empty text is written as a single newline, so the stored file never has zero bytes.
-        var bytes = Encoding.UTF8.GetBytes((text?.Length ?? 0) == 0 ? "\n" : text!);
+        var bytes = Encoding.UTF8.GetBytes(StoredForm(text));
         using var s = new MemoryStream(bytes, false);
         return await AblageActions.UploadAsync(ctx, store, who, folderId, name, s, into,
             AblageText.Line(note, 200), long.MaxValue, ct, createdAction);
